@@ -74,6 +74,30 @@ namespace EG
             this.progress=progress;
         }
 
+        /// <summary>
+        /// Runs every step in order inside the game folder. The marker stays open with no sharing
+        /// for the whole run, so a second launcher sees the folder as taken.
+        /// </summary>
+        internal void Run()
+        {
+            Folder(location,true);
+            string marker=Path.Combine(location,Marker),cache=Path.Combine(location,Cache);
+            bool existing=Exists(marker,false);
+            using(FileStream file=new FileStream(marker,existing ? FileMode.Open : FileMode.CreateNew,
+                                                 FileAccess.ReadWrite,FileShare.None))
+            {
+                if(existing) CheckMarker(file);
+                else { file.Write(Signature,0,Signature.Length); file.Flush(true); }
+                Folder(cache,true);
+                List<Item> plan=Plan(location,cache),changed=new List<Item>();
+                string pending=Path.Combine(cache,"pending");
+                List<Item> needed=Scan(plan,changed,Regular(pending));
+                Download(needed);
+                Commit(plan,changed,pending);
+                Cleanup(plan,cache);
+            }
+        }
+
 
         /// <summary>
         /// Rejects one path segment if it is empty, ends in a dot or space, has an invalid
