@@ -375,7 +375,7 @@ static class Client {
     static string SafeFolder(string folder) {
         string safe = Updater.ValidateRoot(folder);
         if (Directory.Exists(safe) && !File.Exists(Path.Combine(safe, ".eg-install")))
-            foreach (string launcher in Directory.EnumerateFiles(safe, "CybeTor-*.exe")) {
+            foreach (string launcher in Directory.EnumerateFiles(safe, "EasternGambit-*.exe")) {
                 string data = Path.Combine(safe, Path.GetFileNameWithoutExtension(launcher) + "_Data");
                 if (Directory.Exists(data) && !File.Exists(Path.Combine(data, "StreamingAssets", "online-compatibility.txt"))) throw new IOException("Здесь установлена версия разработчика. Выберите другую папку.");
             }
@@ -407,7 +407,7 @@ static class Client {
         get {
             try {
                 string folder = SafeFolder(Root);
-                return File.Exists(Path.Combine(folder, ".eg-install")) || (Directory.Exists(folder) && Directory.EnumerateFiles(folder, "CybeTor-*.exe").Any(p => Updater.IsInstalled(folder, Path.GetFileName(p)) && Directory.Exists(Path.Combine(folder, Path.GetFileNameWithoutExtension(p) + "_Data"))));
+                return File.Exists(Path.Combine(folder, ".eg-install")) || (Directory.Exists(folder) && Directory.EnumerateFiles(folder, "EasternGambit-*.exe").Any(p => Updater.IsInstalled(folder, Path.GetFileName(p)) && Directory.Exists(Path.Combine(folder, Path.GetFileNameWithoutExtension(p) + "_Data"))));
             } catch { return false; }
         }
     }
@@ -561,10 +561,10 @@ static class Client {
     public static Process RunningGame() {
         string folder = SafeFolder(Root);
         if (!Directory.Exists(folder)) return null;
-        foreach (string candidate in Directory.EnumerateFiles(folder, "CybeTor-*.exe")) {
+        foreach (string candidate in Directory.EnumerateFiles(folder, "EasternGambit-*.exe")) {
             // Only names with digits and dots after the dash qualify, so other files matching the
             // wildcard are ignored.
-            if (!Regex.IsMatch(Path.GetFileName(candidate),"^CybeTor-[0-9.]+\\.exe$",RegexOptions.IgnoreCase))continue;
+            if (!Regex.IsMatch(Path.GetFileName(candidate),"^EasternGambit-[0-9.]+\\.exe$",RegexOptions.IgnoreCase))continue;
             Process match=null;
             foreach (Process p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(candidate))) {
                 try {

@@ -52,8 +52,8 @@ namespace EG
                     key.PersistKeyInCsp=false;
                     key.ImportParameters(new RSAParameters
                     {
-                        Modulus=Convert.FromBase64String("wPo2QzXRfTYHek8ykHpC6HBux1OJWLJrJ3/KcEfsYfcrwkybvgIzee9tUwUJtVdg6uQhC9x244tDuNxpIojc34t5GrPuHpR1ear8h1asDR1nCgOVdU60BJ0A5tJaVWZfn5v9de5ZpynhlqGKxxD71Ai7g7RCOrJ+WN66UZVm2EA8IbvdEbskxJga7tsHHjmfPPI7DMlZ/JHChQutS94cNKOHKUGZj5hGY0n1uvtXAwvynandBxY7U+MCA15seFaXJzXL8qqTKYh991gLWmBzyqwDkrgXfdgayIHGQvO8OSGFt3WUw/8iiE/tM0qLElUj2Bsxl7yP1GhkEst4BYxrCUdMlv6kn+BYJH8qEvxB3v/STll47EiOZduWLHTN6z0Rab7ZfZimn9MPoHJ6XtCIPADBLj6+4O8G8KVkQ45eJOINqKesGZ9AVPo9QD6U6YR/JiCfY5KONE+vqIrEYadrPGwmsWNN2qxm8WH2GDCEAm655tdUeOsRFSa4rm9BgVZ/"),
-                        Exponent=Convert.FromBase64String("AQAB")
+                        Modulus=Convert.FromBase64String(PublisherKey.Modulus),
+                        Exponent=Convert.FromBase64String(PublisherKey.Exponent)
                     });
                     // The payload bytes are only deserialized after this check passes.
                     if(!key.VerifyData(payload,CryptoConfig.MapNameToOID("SHA256"),signature))
