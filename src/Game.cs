@@ -346,7 +346,7 @@ sealed class SessionDeniedException : UnauthorizedAccessException {
 /// </summary>
 static class Client {
     static string current, root;
-    public static string Site { get { return "https://ru.launcher.example"; } }
+    public static string Site { get { return Environment.GetEnvironmentVariable("EG_SITE") ?? "https://ru.launcher.example"; } }
     /// <summary>
     /// Launcher state (session, installed version, chosen folder) lives under the per-user local
     /// application data folder.
