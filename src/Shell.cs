@@ -337,7 +337,7 @@ namespace EG
         {
             // The scale is the DPI ratio, capped so the canvas plus a 16 px margin fits the
             // working area. At 144 DPI on a 1366×728 area: 1.5, 1350/1120≈1.205 and 712/676≈1.053,
-            // so the window uses 1.053 and comes out 1179×712.
+            // so the window uses 1.053 and comes out 1180×712.
             scale = Math.Min(dpi / 96f, Math.Min((available.Width - 16f) / W, (available.Height - 16f) / H));
             SuspendLayout();
             ClientSize = new Size(Px(W), Px(H));
