@@ -9,14 +9,10 @@
  * second launcher only activates the first.
  */
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Drawing.Drawing2D;
-using System.Drawing.Text;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Cache;
@@ -24,10 +20,10 @@ using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace EG {
@@ -312,7 +308,7 @@ static class Auth {
     /// </summary>
     static void Revoke(string previous) {
         if (String.IsNullOrEmpty(previous)) return;
-        System.Threading.Tasks.Task.Run(delegate { try { Exchange("logout", previous, null, CancellationToken.None); } catch { } });
+        Task.Run(delegate { try { Exchange("logout", previous, null, CancellationToken.None); } catch { } });
     }
 
     static void Forget() {

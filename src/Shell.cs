@@ -15,15 +15,12 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Runtime.Serialization.Json;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
-using Microsoft.Win32;
-using IO = System.IO;
 using Timer = System.Windows.Forms.Timer;
 
 namespace EG
@@ -546,12 +543,12 @@ namespace EG
                 // A restore reports success through its return value. A login counts as accepted
                 // when Auth.Login returns without throwing.
                 if (restore)
-                    accepted = await System.Threading.Tasks.Task.Run(() => Auth.Restore(token), token);
+                    accepted = await Task.Run(() => Auth.Restore(token), token);
                 else
                 {
                     // Any exception from the worker, cancellation included, ends up as
                     // authMessage, which DrawLogin shows in red.
-                    await System.Threading.Tasks.Task.Run(() =>
+                    await Task.Run(() =>
                     {
                         Auth.Login(name, text, token, save);
                     }, token);
@@ -709,7 +706,7 @@ namespace EG
             {
                 // PreparePlay runs off the UI thread and can be cancelled by OnFormClosing through
                 // the token.
-                await System.Threading.Tasks.Task.Run(() => Client.PreparePlay(token), token);
+                await Task.Run(() => Client.PreparePlay(token), token);
                 if (closing || IsDisposed) return;
                 // The process is started here on the UI thread, after the await, so its result can
                 // go straight to TrackGame.
@@ -727,7 +724,7 @@ namespace EG
                 WindowState = FormWindowState.Minimized;
             }
             catch (SessionDeniedException e) { if (!IsDisposed && !closing) SignOut(e.Message); }
-            catch (Exception e) { if (!IsDisposed && !closing) { retryLaunch = e is IOException && !(e is IO.InvalidDataException); Fail(e); } }
+            catch (Exception e) { if (!IsDisposed && !closing) { retryLaunch = e is IOException && !(e is InvalidDataException); Fail(e); } }
             finally { operation.Dispose(); operation = null; }
         }
 
@@ -739,7 +736,7 @@ namespace EG
         {
             try
             {
-                var drive = new System.IO.DriveInfo(System.IO.Path.GetPathRoot(path));
+                var drive = new DriveInfo(Path.GetPathRoot(path));
                 return "Свободно " + Bytes(drive.AvailableFreeSpace);
             }
             catch { return ""; }
@@ -774,7 +771,7 @@ namespace EG
                 Change(Stage.Connecting);
                 // The update check runs on a worker. Its result is only stored after the disposal
                 // check, because the form may have closed meanwhile.
-                var found = await System.Threading.Tasks.Task.Run(() => Client.Check(token), token);
+                var found = await Task.Run(() => Client.Check(token), token);
                 if (IsDisposed || closing) return;
                 release = found;
                 // Without an explicit request, a missing install stops at Offered and waits for
@@ -797,7 +794,7 @@ namespace EG
                 Change(Stage.Installing);
                 // The progress callback may run on a worker thread. PostProgress only swaps a
                 // reference, so it never touches controls.
-                await System.Threading.Tasks.Task.Run(() => Client.Install(found, token, (label, count, length) => PostProgress(label, count, length)), token);
+                await Task.Run(() => Client.Install(found, token, PostProgress), token);
                 if (IsDisposed || closing) return;
                 installed = true;
                 paused = false;
@@ -839,7 +836,7 @@ namespace EG
             if (pingRunning || closing || WindowState == FormWindowState.Minimized) return;
             pingRunning = true;
             // Any failure becomes null, which Mode draws as 'no data'.
-            try { status = await System.Threading.Tasks.Task.Run(() => Client.Ping()); }
+            try { status = await Task.Run(() => Client.Ping()); }
             catch { status = null; }
             finally { pingRunning = false; if (!IsDisposed) Invalidate(loginOpen ? Box(24, 572, 603, 100) : Box(24, 378, 609, 112)); }
         }
@@ -962,7 +959,7 @@ namespace EG
         /// </summary>
         private void PostProgress(string label, long count, long length)
         {
-            System.Threading.Interlocked.Exchange(ref sample, new Sample { label = label, count = count, length = length });
+            Interlocked.Exchange(ref sample, new Sample { label = label, count = count, length = length });
         }
 
         /// <summary>
@@ -974,7 +971,7 @@ namespace EG
             if (stage != Stage.Installing) return;
             // Swapping in null both reads and consumes the snapshot, so a report is applied only
             // once.
-            var finished = System.Threading.Interlocked.Exchange(ref sample, null);
+            var finished = Interlocked.Exchange(ref sample, null);
             if (finished != null)
             {
                 // A new phase, or a count that went backwards, starts a fresh speed baseline, so
