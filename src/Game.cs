@@ -371,8 +371,8 @@ static class Client {
     static string SafeFolder(string folder) {
         string safe = Updater.ValidateRoot(folder);
         if (Directory.Exists(safe) && !File.Exists(Path.Combine(safe, ".eg-install")))
-            foreach (string launcher in Directory.EnumerateFiles(safe, "EasternGambit-*.exe")) {
-                string data = Path.Combine(safe, Path.GetFileNameWithoutExtension(launcher) + "_Data");
+            foreach (string executable in Directory.EnumerateFiles(safe, "EasternGambit-*.exe")) {
+                string data = Path.Combine(safe, Path.GetFileNameWithoutExtension(executable) + "_Data");
                 if (Directory.Exists(data) && !File.Exists(Path.Combine(data, "StreamingAssets", "online-compatibility.txt"))) throw new IOException("Здесь установлена версия разработчика. Выберите другую папку.");
             }
         return safe;

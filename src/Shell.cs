@@ -971,22 +971,22 @@ namespace EG
             if (stage != Stage.Installing) return;
             // Swapping in null both reads and consumes the snapshot, so a report is applied only
             // once.
-            var finished = Interlocked.Exchange(ref sample, null);
-            if (finished != null)
+            var latest = Interlocked.Exchange(ref sample, null);
+            if (latest != null)
             {
                 // A new phase, or a count that went backwards, starts a fresh speed baseline, so
                 // bytes from different phases are never mixed into one rate.
-                if (phase != finished.label || finished.count < done)
+                if (phase != latest.label || latest.count < done)
                 {
                     speed = 0;
-                    lastBytes = finished.count;
+                    lastBytes = latest.count;
                     phaseTimer.Restart();
                 }
                 // The pause or stop label follows the phase as soon as it changes, without waiting
                 // for a Change call.
-                if (phase != finished.label)
-                    action.Text = finished.label == "Установка" ? "Остановить" : "Пауза";
-                phase = finished.label; total = finished.length; done = finished.count;
+                if (phase != latest.label)
+                    action.Text = latest.label == "Установка" ? "Остановить" : "Пауза";
+                phase = latest.label; total = latest.length; done = latest.count;
             }
             var elapsed = phaseTimer.Elapsed.TotalSeconds;
             // Speed is sampled about every 0.75 s or more, which smooths the 100 ms ticks.
@@ -1060,11 +1060,11 @@ namespace EG
         /// </summary>
         private Bitmap MakeHero(bool login)
         {
-            var actual = login ? LoginEdge : W;
+            var width = login ? LoginEdge : W;
             var content = (login ? H : DockTop) - TopBar;
             // The height uses the same edge rounding as Box, so the bitmap meets the top bar and
             // the dock without a seam.
-            var result = new Bitmap(Px(actual), Px(TopBar + content) - Px(TopBar));
+            var result = new Bitmap(Px(width), Px(TopBar + content) - Px(TopBar));
             using (var g = Graphics.FromImage(result))
             {
                 Setup(g, scale);
@@ -1074,24 +1074,24 @@ namespace EG
                 {
                     // The login art is a fixed crop of the source image stretched into the
                     // panel-left area, which is 664 wide and 616 tall.
-                    g.DrawImage(street, new Rectangle(0, 0, actual, content), 553, 0, 604, 560, GraphicsUnit.Pixel);
-                    Gradient(g, 0, 0, actual, content / 3, Color.FromArgb(36, linen), Color.FromArgb(0, linen));
-                    Gradient(g, 0, 190, actual, 225, Color.FromArgb(0, linen), Color.FromArgb(175, linen));
-                    Gradient(g, 0, 415, actual, content - 415, Color.FromArgb(175, linen), Color.FromArgb(249, linen));
+                    g.DrawImage(street, new Rectangle(0, 0, width, content), 553, 0, 604, 560, GraphicsUnit.Pixel);
+                    Gradient(g, 0, 0, width, content / 3, Color.FromArgb(36, linen), Color.FromArgb(0, linen));
+                    Gradient(g, 0, 190, width, 225, Color.FromArgb(0, linen), Color.FromArgb(175, linen));
+                    Gradient(g, 0, 415, width, content - 415, Color.FromArgb(175, linen), Color.FromArgb(249, linen));
                     Gradient(g, 0, 0, 210, content, Color.FromArgb(74, linen), Color.FromArgb(0, linen), 0);
                     Wordmark(g, 41, 351, 412f);
-                    Stroke(g, Color.FromArgb(55, White), 46, 513, actual - 46, 513);
+                    Stroke(g, Color.FromArgb(55, White), 46, 513, width - 46, 513);
                 }
                 else
                 {
                     // The crop height matches the area's aspect ratio, and the crop sits 52% of
                     // the way down the spare height. A 2000-wide image into 1120×437 takes a
                     // 780-tall slice.
-                    var sourceHeight = (int)((float)hangar.Width * content / actual);
-                    g.DrawImage(hangar, new Rectangle(0, 0, actual, content), 0, (hangar.Height - sourceHeight) * 0.52f, hangar.Width, sourceHeight, GraphicsUnit.Pixel);
+                    var sourceHeight = (int)((float)hangar.Width * content / width);
+                    g.DrawImage(hangar, new Rectangle(0, 0, width, content), 0, (hangar.Height - sourceHeight) * 0.52f, hangar.Width, sourceHeight, GraphicsUnit.Pixel);
                     Gradient(g, 0, 0, 777, content, Color.FromArgb(250, linen), Color.FromArgb(0, linen), 0);
-                    Gradient(g, 0, 140, actual, content - 140, Color.FromArgb(0, linen), Color.FromArgb(213, linen));
-                    Gradient(g, 0, 0, actual, 84, Color.FromArgb(60, linen), Color.FromArgb(0, linen));
+                    Gradient(g, 0, 140, width, content - 140, Color.FromArgb(0, linen), Color.FromArgb(213, linen));
+                    Gradient(g, 0, 0, width, 84, Color.FromArgb(60, linen), Color.FromArgb(0, linen));
                     Wordmark(g, 45, 107, 475f);
                     Stroke(g, Color.FromArgb(62, White), 49, 323, 478, 323);
                 }
@@ -1141,17 +1141,17 @@ namespace EG
                 // them.
                 if (e.ClipRectangle.Top < Px(DockTop))
                 {
-                    var bar = release == null ? "" : release.version;
+                    var version = release == null ? "" : release.version;
                     if (notesOpen)
                     {
                         Write(g, "Что нового", White, 30, 48, 73, 580, 72, true);
-                        if (bar.Length > 0) Write(g, "Версия " + bar, Gold, 17, 732, 82, 329, 53, true, StringAlignment.Far);
+                        if (version.Length > 0) Write(g, "Версия " + version, Gold, 17, 732, 82, 329, 53, true, StringAlignment.Far);
                         Stroke(g, Line, 50, 140, W - 58, 140);
                     }
                     else
                     {
                         Stroke(g, Gold, 51, 143, 83, 143, 2);
-                        Write(g, bar.Length > 0 ? "БЕТА    /    " + bar : "БЕТА", Gold, 14, 95, 125, 340, 36, true);
+                        Write(g, version.Length > 0 ? "БЕТА    /    " + version : "БЕТА", Gold, 14, 95, 125, 340, 36, true);
                         ServerRow(g, 51, 410);
                     }
                 }

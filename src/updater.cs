@@ -492,7 +492,7 @@ namespace EG
             {
                 cancel.ThrowIfCancellationRequested();
                 var resume=item.Saved>0;
-                bool headers=false;
+                bool unpacking=false;
                 // A fresh download must not reuse old bytes.
                 if(Regular(item.Part) && !resume) File.Delete(item.Part);
                 try
@@ -524,11 +524,11 @@ namespace EG
                     part.Position=0;
                     // Set just before Unpack, so the catch below handles only bad unpacked data,
                     // not download or file errors.
-                    headers=true;
+                    unpacking=true;
                     Unpack(item,part);
                 }
                 }
-                catch(InvalidDataException) when(headers)
+                catch(InvalidDataException) when(unpacking)
                 {
                     RemoveOwned(item.Ready); RemoveOwned(item.Part);
                     if(!resume) throw;
