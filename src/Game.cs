@@ -203,8 +203,7 @@ static class Auth {
         string temp = SessionFile + "." + Guid.NewGuid().ToString("N") + ".tmp";
         byte[] secret = Encoding.ASCII.GetBytes(token);
         try {
-            byte[] protectedSecret = ProtectedData.Protect(secret, Entropy, DataProtectionScope.CurrentUser);
-            File.WriteAllBytes(temp, protectedSecret);
+            File.WriteAllBytes(temp, ProtectedData.Protect(secret, Entropy, DataProtectionScope.CurrentUser));
             if (File.Exists(SessionFile)) File.Replace(temp, SessionFile, null); else File.Move(temp, SessionFile);
         } finally { Array.Clear(secret, 0, secret.Length); if (File.Exists(temp)) File.Delete(temp); }
     }
@@ -539,8 +538,7 @@ static class Client {
         try {
             // The range delegate binds this release and token, so each part fetched through it
             // gets Range's validation, retries and cancellation.
-            Updater updater=new Updater(destination,r.files,(at,size)=>Range(r,at,size,token),token,progress);
-            updater.Run();
+            new Updater(destination,r.files,(at,size)=>Range(r,at,size,token),token,progress).Run();
             if(!Updater.IsInstalled(destination,r.exe))throw new IOException("Установка не завершена. Повторите проверку.");
             Store(versionPath,r.sequence.ToString(CultureInfo.InvariantCulture));
             Store(rootPath,destination);

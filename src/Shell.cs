@@ -1837,10 +1837,7 @@ namespace EG
             private static float Measure(Graphics g, string text, float size, bool bold)
             {
                 using (var font = new Font(UiFont, size, bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Pixel))
-                {
-                    var area = g.MeasureString(text, font, 1000, StringFormat.GenericTypographic);
-                    return area.Width;
-                }
+                    return g.MeasureString(text, font, 1000, StringFormat.GenericTypographic).Width;
             }
 
             /// <summary>

@@ -211,8 +211,7 @@ namespace EG
                 return full;
             }
 
-            bool cacheExists=Exists(Path.Combine(full,Cache),true);
-            if(cacheExists)
+            if(Exists(Path.Combine(full,Cache),true))
                 throw new InvalidDataException(
                     "Папка "+Cache+" уже занята. Выберите другую папку для игры.");
 
