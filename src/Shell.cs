@@ -1169,9 +1169,9 @@ namespace EG
         private void DrawLogin(Graphics g)
         {
             ServerRow(g, 48, 600);
-            Fill(g, PanelColor, 664, 60, 456, 616);
-            Stroke(g, Line, 664, 60, 664, 676);
-            Stroke(g, Gold, 664, 60, 721, 60, 3);
+            Fill(g, PanelColor, LoginEdge, TopBar, W - LoginEdge, H - TopBar);
+            Stroke(g, Line, LoginEdge, TopBar, LoginEdge, H);
+            Stroke(g, Gold, LoginEdge, TopBar, 721, TopBar, 3);
             Write(g, "Вход в игру", White, 34, 712, 95, 367, 50, true);
             Write(g, "Используйте аккаунт «Восточного гамбита».", Grey, 15, 714, 146, 363, 27);
             Write(g, "Логин", White, 14, 714, 185, 342, 26, true);
@@ -1263,7 +1263,7 @@ namespace EG
         /// </summary>
         private void DrawDock(Graphics g)
         {
-            Fill(g, PanelColor, 0, DockTop, W, 179);
+            Fill(g, PanelColor, 0, DockTop, W, H - DockTop);
             Stroke(g, Rgb(0x37414A), 0, DockTop, W, DockTop);
             Stroke(g, Line, 48, 612, 1071, 612);
             using (var pen = new Pen(Grey, 1.5f))
