@@ -36,8 +36,7 @@ namespace EG
         /// are fetched one by one through a part file. Smaller fresh entries are grouped into one
         /// range request of at most this size and held in memory.
         /// </summary>
-        const long Batch=12L  <<  20;
-
+        const long Batch=12L<<20;
 
         readonly string location;
         readonly Entry[] entries;
@@ -490,42 +489,42 @@ namespace EG
             for(;;)
             {
                 cancel.ThrowIfCancellationRequested();
-                var resume=item.Saved>0;
+                bool resume=item.Saved>0;
                 bool unpacking=false;
                 // A fresh download must not reuse old bytes.
                 if(Regular(item.Part) && !resume) File.Delete(item.Part);
                 try
                 {
-                using(FileStream part=new FileStream(item.Part,resume ? FileMode.Open : FileMode.CreateNew,
-                                                     FileAccess.ReadWrite,FileShare.None,buffer.Length))
-                {
-                      // The part file must be exactly as long as Scan recorded and have a single
-                      // hard link, or it is refused.
-                      if(part.Length!=item.Saved ||
-                         !GetFileInformationByHandle(part.SafeFileHandle,out var info) ||
-                         info.links!=1)
-                         throw new IOException("Файл временной загрузки недоступен или используется другим приложением.");
-                    long left=entry.compressed-item.Saved;
-                    part.Position=item.Saved;
-                    if(left>0) using(Stream response=openRange(entry.offset+item.Saved,left))
+                    using(FileStream part=new FileStream(item.Part,resume ? FileMode.Open : FileMode.CreateNew,
+                                                         FileAccess.ReadWrite,FileShare.None,buffer.Length))
                     {
-                        while(left>0)
+                        // The part file must be exactly as long as Scan recorded and have a single
+                        // hard link, or it is refused.
+                        if(part.Length!=item.Saved ||
+                           !GetFileInformationByHandle(part.SafeFileHandle,out var info) ||
+                           info.links!=1)
+                            throw new IOException("Файл временной загрузки недоступен или используется другим приложением.");
+                        long left=entry.compressed-item.Saved;
+                        part.Position=item.Saved;
+                        if(left>0) using(Stream response=openRange(entry.offset+item.Saved,left))
                         {
-                            cancel.ThrowIfCancellationRequested();
-                            int count=response.Read(buffer,0,(int)Math.Min(left,buffer.Length));
-                            if(count<=0) throw new EndOfStreamException(
-                                "Загрузка прервалась. Повторите попытку.");
-                            part.Write(buffer,0,count);
-                            left-=count;
-                            Advance(count);
+                            while(left>0)
+                            {
+                                cancel.ThrowIfCancellationRequested();
+                                int count=response.Read(buffer,0,(int)Math.Min(left,buffer.Length));
+                                if(count<=0) throw new EndOfStreamException(
+                                    "Загрузка прервалась. Повторите попытку.");
+                                part.Write(buffer,0,count);
+                                left-=count;
+                                Advance(count);
+                            }
                         }
+                        part.Position=0;
+                        // Set just before Unpack, so the catch below handles only bad unpacked data,
+                        // not download or file errors.
+                        unpacking=true;
+                        Unpack(item,part);
                     }
-                    part.Position=0;
-                    // Set just before Unpack, so the catch below handles only bad unpacked data,
-                    // not download or file errors.
-                    unpacking=true;
-                    Unpack(item,part);
-                }
                 }
                 catch(InvalidDataException) when(unpacking)
                 {
