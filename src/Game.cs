@@ -538,11 +538,11 @@ static class Client {
         try {
             // The range delegate binds this release and token, so each part fetched through it
             // gets Range's validation, retries and cancellation.
-            new Updater(destination,r.files,(at,size)=>Range(r,at,size,token),token,progress).Run();
-            if(!Updater.IsInstalled(destination,r.exe))throw new IOException("Установка не завершена. Повторите проверку.");
-            Store(versionPath,r.sequence.ToString(CultureInfo.InvariantCulture));
-            Store(rootPath,destination);
-            current=Path.Combine(destination,r.exe);
+            new Updater(destination, r.files, (at, size) => Range(r, at, size, token), token, progress).Run();
+            if (!Updater.IsInstalled(destination, r.exe)) throw new IOException("Установка не завершена. Повторите проверку.");
+            Store(versionPath, r.sequence.ToString(CultureInfo.InvariantCulture));
+            Store(rootPath, destination);
+            current = Path.Combine(destination, r.exe);
         } catch (Exception) when (token.IsCancellationRequested) { throw new OperationCanceledException(token); }
     }
 
@@ -558,14 +558,14 @@ static class Client {
         foreach (string candidate in Directory.EnumerateFiles(folder, "EasternGambit-*.exe")) {
             // Only names with digits and dots after the dash qualify, so other files matching the
             // wildcard are ignored.
-            if (!Regex.IsMatch(Path.GetFileName(candidate),"^EasternGambit-[0-9.]+\\.exe$",RegexOptions.IgnoreCase))continue;
-            Process match=null;
+            if (!Regex.IsMatch(Path.GetFileName(candidate), "^EasternGambit-[0-9.]+\\.exe$", RegexOptions.IgnoreCase)) continue;
+            Process match = null;
             foreach (Process p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(candidate))) {
                 try {
-                    if(match==null&&!p.HasExited&&String.Equals(p.MainModule.FileName,candidate,StringComparison.OrdinalIgnoreCase)){match=p;continue;}
-                } catch (InvalidOperationException) { continue; } catch (Win32Exception) { if(match==null)match=p;continue; } finally { if(!ReferenceEquals(match,p))p.Dispose(); }
+                    if (match == null && !p.HasExited && String.Equals(p.MainModule.FileName, candidate, StringComparison.OrdinalIgnoreCase)) { match = p; continue; }
+                } catch (InvalidOperationException) { continue; } catch (Win32Exception) { if (match == null) match = p; continue; } finally { if (!ReferenceEquals(match, p)) p.Dispose(); }
             }
-            if (match!=null)return match;
+            if (match != null) return match;
         }
         return null;
     }
@@ -579,28 +579,28 @@ static class Client {
         using (Process running = RunningGame())
             if (running != null) throw new IOException("Игра уже запущена.");
         string executable = Path.Combine(SafeFolder(Root), r.exe);
-        if (current!=executable || !Updater.IsInstalled(Root,r.exe)) throw new IOException("Сначала проверьте файлы игры.");
-        using (SHA256 sha=SHA256.Create())
-        using (FileStream file=new FileStream(executable,FileMode.Open,FileAccess.Read,FileShare.Read)) {
+        if (current != executable || !Updater.IsInstalled(Root, r.exe)) throw new IOException("Сначала проверьте файлы игры.");
+        using (SHA256 sha = SHA256.Create())
+        using (FileStream file = new FileStream(executable, FileMode.Open, FileAccess.Read, FileShare.Read)) {
             // BitConverter gives dash-separated uppercase hex; removing the dashes gives the
             // 64-character form compared with the manifest value.
-            if(!String.Equals(BitConverter.ToString(sha.ComputeHash(file)).Replace("-",""),r.executableHash,StringComparison.OrdinalIgnoreCase))throw new IOException("Исполняемый файл изменён. Проверьте файлы игры.");
-            ProcessStartInfo info=new ProcessStartInfo(executable);
+            if (!String.Equals(BitConverter.ToString(sha.ComputeHash(file)).Replace("-", ""), r.executableHash, StringComparison.OrdinalIgnoreCase)) throw new IOException("Исполняемый файл изменён. Проверьте файлы игры.");
+            ProcessStartInfo info = new ProcessStartInfo(executable);
             // UseShellExecute false starts the file directly without a shell association lookup;
             // the working directory is the game folder.
-            info.WorkingDirectory=Root;info.UseShellExecute=false;
-            return Process.Start(info)??throw new IOException("Windows не удалось запустить игру.");
+            info.WorkingDirectory = Root; info.UseShellExecute = false;
+            return Process.Start(info) ?? throw new IOException("Windows не удалось запустить игру.");
         }
     }
 
     [DllImport("user32.dll")] static extern bool SetProcessDPIAware();
     [DllImport("user32.dll")] static extern bool SetProcessDpiAwarenessContext(IntPtr context);
     [DllImport("user32.dll")] static extern bool SetForegroundWindow(IntPtr handle);
-    [DllImport("user32.dll")] static extern bool ShowWindowAsync(IntPtr handle,int cmd);
+    [DllImport("user32.dll")] static extern bool ShowWindowAsync(IntPtr handle, int cmd);
     [DllImport("user32.dll")] static extern bool IsIconic(IntPtr handle);
     public static void BringForward(IntPtr window) {
         // 9 is SW_RESTORE, which restores a minimized window before it is focused.
-        if(window==IntPtr.Zero)return;if(IsIconic(window))ShowWindowAsync(window,9);SetForegroundWindow(window);
+        if (window == IntPtr.Zero) return; if (IsIconic(window)) ShowWindowAsync(window, 9); SetForegroundWindow(window);
     }
     /// <summary>
     /// Brings forward another process with this process name in the same Windows session that has a
@@ -612,34 +612,34 @@ static class Client {
         foreach (Process p in Process.GetProcessesByName(current.ProcessName)) {
             using (p)
             try {
-                if(p.Id==current.Id||p.SessionId!=current.SessionId)continue;
+                if (p.Id == current.Id || p.SessionId != current.SessionId) continue;
                 // Gives a just-started instance up to 1.5 s to create its window before the handle
                 // is checked.
                 p.WaitForInputIdle(1500);
-                if(p.MainWindowHandle==IntPtr.Zero)continue;
+                if (p.MainWindowHandle == IntPtr.Zero) continue;
                 BringForward(p.MainWindowHandle);
                 return;
             } catch (InvalidOperationException) { continue; } catch (Win32Exception) { continue; }
         }
-        MessageBox.Show("Лаунчер уже открыт.","Игровой лаунчер");
+        MessageBox.Show("Лаунчер уже открыт.", "Игровой лаунчер");
     }
     [STAThread] static void Main() {
         bool created;
         // The mutex is in the session-local namespace and is held for the whole run by the using,
         // so a second start in the same session sees created false.
-        using (Mutex startup=new Mutex(true,@"Local\CybeTorLauncher06",out created)) {
-        if(!created){ActivateExisting();return;}
-        // Restricts HttpWebRequest traffic to TLS 1.2 for this process.
-        ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;
-        ServicePointManager.DefaultConnectionLimit=6;
-        // -4 is DPI_AWARENESS_CONTEXT_PER_MONITOR_AWARE_V2; if the call is refused or the export
-        // is missing, the older system-wide DPI awareness call is used.
-        try{if(!SetProcessDpiAwarenessContext(new IntPtr(-4)))SetProcessDPIAware();}catch(EntryPointNotFoundException){SetProcessDPIAware();}
-        Application.EnableVisualStyles();
-        Application.SetCompatibleTextRenderingDefault(false);
-        // Exceptions escaping Application.Run are shown in a message box, after which Main returns
-        // and the mutex is released.
-        try{Application.Run(new Shell());}catch(Exception e){MessageBox.Show(e.Message,"Игровой лаунчер");}
+        using (Mutex startup = new Mutex(true, @"Local\CybeTorLauncher06", out created)) {
+            if (!created) { ActivateExisting(); return; }
+            // Restricts HttpWebRequest traffic to TLS 1.2 for this process.
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+            ServicePointManager.DefaultConnectionLimit = 6;
+            // -4 is DPI_AWARENESS_CONTEXT_PER_MONITOR_AWARE_V2; if the call is refused or the
+            // export is missing, the older system-wide DPI awareness call is used.
+            try { if (!SetProcessDpiAwarenessContext(new IntPtr(-4))) SetProcessDPIAware(); } catch (EntryPointNotFoundException) { SetProcessDPIAware(); }
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            // Exceptions escaping Application.Run are shown in a message box, after which Main
+            // returns and the mutex is released.
+            try { Application.Run(new Shell()); } catch (Exception e) { MessageBox.Show(e.Message, "Игровой лаунчер"); }
         }
     }
 }
